@@ -412,6 +412,7 @@ namespace BrariVia.Update
                 {
                     max = webresponse.ContentLength;
                 }
+                webresponse.Close();
 
                 System.Net.WebClient wc = new System.Net.WebClient();
                 System.IO.Stream file = wc.OpenRead(Url);
@@ -823,7 +824,7 @@ namespace BrariVia.Update
                     Object[] ax = new Object[1];
                     if (_run.Parameter != "")
                     {
-                        ax[0] = _run.Parameter;
+                        ax[0] = _run.Parameter.Split(' ');
                     }
                     else
                     {
