@@ -153,8 +153,6 @@ namespace BrariVia.Stubs
                         typeof(BrariVia.de.dalmemex.soap.cUpdate)).Deserialize(stream);
                 }
             }
-            if (update.Plugin == null) update.Plugin = new BrariVia.de.dalmemex.soap.cPlugin[0];
-            if (update.Run == null) update.Run = new BrariVia.de.dalmemex.soap.cRun[0];
 
             List<BrariVia.de.dalmemex.soap.cFile> files = new List<BrariVia.de.dalmemex.soap.cFile>();
             foreach (String name in System.IO.Directory.GetFiles(Pfad(AppId, debug)))

@@ -20,6 +20,7 @@ namespace BrariVia.Tests
             double progress = 0;
             client.OnFinishFiles += delegate(object sender, int UpdatedFiles) { updatedFiles = UpdatedFiles; };
             client.OnDownloadFile += delegate(object sender, double persent, double totalSize) { progress = Math.Max(progress, persent); };
+            client.IgnoredPatches = new String[] { "Tools" };
 
             Assert.True(client.Check(12, "beta", Target, false));
 
@@ -50,6 +51,25 @@ namespace BrariVia.Tests
             Assert.Equal("old", File.ReadAllText(Path.Combine(created, "changed.txt")));
             Assert.Equal("server", File.ReadAllText(Path.Combine(Target, "changed.txt")));
             Assert.False(File.Exists(Path.Combine(Target, "skipped.txt")));
+        }
+
+        [Fact]
+        public void Check_WithoutGuiStopsAtFileItCannotReplace()
+        {
+            ServerFile("12/changed.txt", "server");
+            File.WriteAllText(Path.Combine(Target, "changed.txt"), "local");
+            // a file in the way of the dated folder: the old file can't be kept
+            File.WriteAllText(Path.Combine(Target, DateTime.Now.ToString("yyMMdd")), "");
+            BrariVia.Update.UpdateClient client = new BrariVia.Update.UpdateClient(true);
+            client.UpdateUrl = Url;
+            client._MakeCopyOfUpdatesFiles = true;
+            String debugInfo = "";
+            client.OnDebugInfo += delegate(object sender, String DebugMessage) { debugInfo += DebugMessage; };
+
+            Assert.True(client.Check(12, "", Target, false));
+
+            Assert.Equal("", debugInfo);
+            Assert.Equal("local", File.ReadAllText(Path.Combine(Target, "changed.txt")));
         }
 
         [Fact]

@@ -17,6 +17,7 @@ namespace BrariVia.Tests
             Environment.SetEnvironmentVariable("BRARIVIA_PLUGINS", Root);
             String[] names = new String[] { "missing", "present", "greater", "less", "notequal", "nokey" };
             foreach (String name in names) ServerFile("plugins/" + name + ".sh", name);
+            File.WriteAllText(Path.Combine(Target, "missing.sh"), "an older, longer installer");
             ServerUpdate(12, new BrariVia.de.dalmemex.soap.cPlugin[] {
                 Plugin("Missing", Url + "/plugins/missing.sh", "file", "%BRARIVIA_PLUGINS%/missing.txt",
                     Run("sh", "/bin", "-c \"sleep 1; echo ran > ran.txt\"", "File")),
@@ -24,7 +25,7 @@ namespace BrariVia.Tests
                 Plugin("Greater", Url + "/plugins/greater.sh", "reg", "HKEY_CURRENT_USER\\" + key + "#{Version>2}"),
                 Plugin("Less", Url + "/plugins/less.sh", "reg", "HKEY_CURRENT_USER\\" + key + "#{Version<2}"),
                 Plugin("NotEqual", Url + "/plugins/notequal.sh", "reg", "HKEY_CURRENT_USER\\" + key + "#{Version<>3}"),
-                Plugin("NoKey", Url + "/plugins/nokey.sh", "reg", "HKEY_CURRENT_USER\\" + key + "\\Missing") }, null);
+                Plugin("NoKey", Url + "/plugins/nokey.sh", "reg", "HKEY_CURRENT_USER\\" + key + "\\Missing", null) }, null);
             try
             {
                 BrariVia.Update.UpdateClient client = new BrariVia.Update.UpdateClient(Url);
@@ -42,6 +43,7 @@ namespace BrariVia.Tests
             }
             Assert.Equal(new String[] { "missing", "less", "notequal", "nokey" }, fetched.ToArray());
             Assert.Equal("ran\n", File.ReadAllText(Path.Combine(Target, "ran.txt")));
+            Assert.Equal("missing", File.ReadAllText(Path.Combine(Target, "missing.sh")));
         }
 
         [Fact]

@@ -246,7 +246,7 @@ namespace BrariVia.Update
                 foreach (String s in ignoredPatches)
                 {
 
-                    for (int i = 0; i < cUp.Plugin.Length; i++)
+                    for (int i = 0; cUp.Plugin != null && i < cUp.Plugin.Length; i++)
                     {
                         BrariVia.de.dalmemex.soap.cPlugin plugin = cUp.Plugin[i];
                         if (plugin.Name == s)
@@ -258,7 +258,7 @@ namespace BrariVia.Update
                         }
                     }
 
-                    for (int i = 0; i < cUp.Run.Length; i++)
+                    for (int i = 0; cUp.Run != null && i < cUp.Run.Length; i++)
                     {
                         BrariVia.de.dalmemex.soap.cRun run = cUp.Run[i];
                         if (run.Name == s)
@@ -349,7 +349,7 @@ namespace BrariVia.Update
                                 AppId, SourceDir);
                         }
 
-                        for (int j = 0; j < cUp.Plugin[i].Run.Length; j++)
+                        for (int j = 0; cUp.Plugin[i].Run != null && j < cUp.Plugin[i].Run.Length; j++)
                         {
                             RunProgramm(true, SourceDir, cUp.Plugin[i].Run[j], new string[0]);
                         }
@@ -417,7 +417,7 @@ namespace BrariVia.Update
                 System.Net.WebClient wc = new System.Net.WebClient();
                 System.IO.Stream file = wc.OpenRead(Url);
 
-                System.IO.FileStream DestStream = System.IO.File.OpenWrite(dest);
+                System.IO.FileStream DestStream = System.IO.File.Create(dest);
 
                 int pos = 0;
                 int x;
@@ -693,7 +693,7 @@ namespace BrariVia.Update
                         }
                         catch
                         {
-                            if (System.Windows.Forms.MessageBox.Show("Die Datei " + FileName + " kann nicht aktualisiert werden.\r\n" +
+                            if (!_bNoGui && System.Windows.Forms.MessageBox.Show("Die Datei " + FileName + " kann nicht aktualisiert werden.\r\n" +
                                 "Bitte beenden Sie die Anwendung.", "", 
                                 System.Windows.Forms.MessageBoxButtons.RetryCancel,
                                 System.Windows.Forms.MessageBoxIcon.Warning) == System.Windows.Forms.DialogResult.Retry)
