@@ -10,7 +10,7 @@ namespace BrariVia.Update
         [System.Runtime.InteropServices.DllImport("User32.dll")]
         private static extern bool SetForegroundWindow(System.IntPtr hWnd);
 
-        private const int WS_SHOWNORMAL = 1;
+        private const int SW_SHOWNORMAL = 1;
 
         #region events
         public delegate void EventUploadFile(object sender, double dPercent);
@@ -158,7 +158,7 @@ namespace BrariVia.Update
         ///<param name="instance">The instance to notify</param>
         public static void HandleRunningInstance(System.Diagnostics.Process instance)
         {
-            UpdateClient.ShowWindowAsync(instance.MainWindowHandle, UpdateClient.WS_SHOWNORMAL);
+            UpdateClient.ShowWindowAsync(instance.MainWindowHandle, UpdateClient.SW_SHOWNORMAL);
             UpdateClient.SetForegroundWindow(instance.MainWindowHandle);
         }
 
@@ -935,9 +935,9 @@ namespace BrariVia.Update
                                 _upSoap.UploadData(i++, bits);
                                 if (OnUploadFile != null)
                                 {
-                                    double dTest = BFile.BaseStream.Position * 100;
-                                    dTest /= BFile.BaseStream.Length;
-                                    OnUploadFile(this, dTest);
+                                    double dPercent = BFile.BaseStream.Position * 100;
+                                    dPercent /= BFile.BaseStream.Length;
+                                    OnUploadFile(this, dPercent);
                                 }
                                 c = -1;
                             }
