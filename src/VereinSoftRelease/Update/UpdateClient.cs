@@ -421,10 +421,10 @@ namespace BrariVia.Update
 
                 int pos = 0;
                 int x;
-                byte[] bytes = new byte[0x7f8];
+                byte[] bytes = new byte[2040];
                 do
                 {
-                    x = file.Read(bytes, 0, 2040);
+                    x = file.Read(bytes, 0, bytes.Length);
                     DestStream.Write(bytes, 0, x);
                     pos += x;
                     _OnDownload((int)max, pos);
