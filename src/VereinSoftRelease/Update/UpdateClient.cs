@@ -277,7 +277,7 @@ namespace BrariVia.Update
         private void ProgressUpdate(object sender, BrariVia.BusinessLogic.SoapExtension.ProgressEventArgs e)
         {
             if(e.State.ToString()!="sending"){
-                double progress = ((double)e.ProcessedSize / (double)e.TotalSize) * 100.0;
+                double progress = ((double)e.ProcessedSize / e.TotalSize) * 100.0;
                 ShowDownloadFile(progress, e.TotalSize);
             }
         }
@@ -386,8 +386,7 @@ namespace BrariVia.Update
                             int idx = newUrl.IndexOf(AppId.ToString());
                             if (idx> 0)
                             {
-                                String path="";
-                                path = newUrl.Substring(idx+AppId.ToString().Length);
+                                String path = newUrl.Substring(idx+AppId.ToString().Length);
                                 path = path.Replace(fileName, "");
                                 path = path.Replace("/", "\\");
                                 if (DownloadFile(AppId, path, fileName, dest, DateTime.Now))
@@ -538,7 +537,6 @@ namespace BrariVia.Update
             System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex("%(.*)%",
                 System.Text.RegularExpressions.RegexOptions.Singleline);
             System.Text.RegularExpressions.Match m = r.Match(Pfad);
-            string sys = Environment.SpecialFolder.System.ToString();
             if (m.Success)
             {
                 string tmp = m.Groups[1].Value;
@@ -853,9 +851,8 @@ namespace BrariVia.Update
 
         public bool UploadFile(string strAppId, string CustId, String[] strFiels, bool ShadowCopy)
         {
-            bool bUpload = false;
             string strDBPacked = PackFile(strFiels, ShadowCopy);
-            bUpload = TransferFile(strAppId, CustId, strDBPacked);
+            bool bUpload = TransferFile(strAppId, CustId, strDBPacked);
             System.IO.File.Delete(strDBPacked);
             return bUpload;
         }
@@ -974,11 +971,7 @@ namespace BrariVia.Update
                     System.Security.Cryptography.X509Certificates.X509Chain chain,
                     System.Net.Security.SslPolicyErrors sslPolicyErrors)
             {
-                bool validationResult = false;
-
-                validationResult = (sslPolicyErrors == System.Net.Security.SslPolicyErrors.None);
-
-                return validationResult;
+                return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
             };
         }
     }
